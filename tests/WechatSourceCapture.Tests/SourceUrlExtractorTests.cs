@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -10,24 +11,12 @@ namespace WechatSourceCapture.Tests
         private const string Avatar = "https://wx.qlogo.cn/finderhead/near/0";
         private const string Page = "https://channels.weixin.qq.com/web/pages/live?id=42";
 
-        private static byte[] Join(params byte[][] parts)
-        {
-            List<byte> bytes = new List<byte>();
-            foreach (byte[] part in parts)
-            {
-                bytes.AddRange(part);
-                bytes.AddRange(new byte[2]);
-            }
-            return bytes.ToArray();
-        }
-
         [Fact]
         public void ExtractFromBytesFindsUrlsInEveryEncodingBestFirst()
         {
-            byte[] bytes = Join(
-                Encoding.Unicode.GetBytes("rtmp://push.example.com/live/a_1"),
-                Encoding.ASCII.GetBytes("src=\"https://cdn.example.com/live/a_1.m3u8\" https://example.com/watch?v=a.flv http://localhost/a.flv"),
-                Encoding.UTF8.GetBytes("{\"url\":\"https:\\/\\/pull.example.com\\/live\\/a_1.flv?x=1\\u0026vcodec=1\"}"));
+            byte[] bytes = Encoding.Unicode.GetBytes("rtmp://push.example.com/live/a_1\0")
+                .Concat(Encoding.ASCII.GetBytes("src=\"https://cdn.example.com/live/a_1.m3u8\" https://example.com/watch?v=a.flv http://localhost/a.flv"))
+                .Concat(Encoding.UTF8.GetBytes("{\"url\":\"https:\\/\\/pull.example.com\\/live\\/a_1.flv?x=1\\u0026vcodec=1\"}")).ToArray();
 
             List<string> urls = SourceUrlExtractor.ExtractFromBytes(bytes);
 
